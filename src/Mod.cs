@@ -4,6 +4,8 @@
  */
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(BodyMallSearch.Mod), BodyMallSearch.Mod.Title, BodyMallSearch.Mod.Version, null)]
+
 namespace BodyMallSearch
 {
     public class Mod : MelonMod
