@@ -68,8 +68,12 @@ namespace BodyMallSearch.Tests
         public void Typing_filters_and_ranks_the_list()
         {
             var h = Game.Start();
-            h.Play("open", "press button_Tab_A-M", "press button_next", "press button_Tab_Search");
-            string s = h.Type("RED B");
+            Assert.Contains("page 2/2: ", h.Play("open", "press button_Tab_Search", "press button_next"));
+            string s = h.Type("E");
+            Assert.Contains("page 1/2: ", s);
+            Assert.Contains("count: 9 avatars", s);
+            h.Act("press Key Clear");
+            s = h.Type("RED B");
             Assert.Contains("page 1/1: Red Bot Mk2 | Big Red Bot | Bot Red\n", s);
             Assert.Contains("search field: RED B_   count: 3 avatars", s);
 
@@ -108,13 +112,11 @@ namespace BodyMallSearch.Tests
         {
             var h = Game.Start();
             h.Play("open", "press button_Tab_Search");
-            h.Type("RED");
-            string s = h.Act("add Redhead;New Pack;Zed");
-            Assert.Contains("page 1/1: Red Bot Mk2 | Redhead | Big Red Bot | Bot Red | Skeleton\n", s);
-
-            s = h.Play("press Key Clear", "press button_next", "rescan");
-            Assert.Contains("page 2/2: Tall Guy | Jay | Redhead\n", s);
-            Assert.Contains("count: 11 avatars", s);
+            h.Type("E");
+            Assert.Contains("page 2/2: Jay\n", h.Play("press button_next", "rescan"));
+            string s = h.Act("add Otto;New Pack;Eve");
+            Assert.Contains("page 2/2: Jay | Otto\n", s);
+            Assert.Contains("count: 10 avatars", s);
         }
 
         [Fact]

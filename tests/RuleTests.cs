@@ -9,12 +9,17 @@ namespace BodyMallSearch.Tests
         [Fact]
         public void Ranks_name_start_then_name_contains_then_all_words_in_name_then_pallet_or_author()
         {
-            var h = Game.Start(2, "Bot Red;Scrap;Ann", "Tin Man;Red Bot Pack;Ann", "Red Bot Mk2;Works;Ann",
-                "Big Red Bot;Works;Ann", "Red Tin;Bot Pack;Cole", "<i>Red</i> Bot Z;Works;Ann", "Nobody;Works;Ann");
+            // over 16 results, where a plain sort would no longer keep ties in order
+            var h = Game.Start(2, new[] { "Bot Red;Scrap;Ann", "Tin Man;Red Bot Pack;Ann", "Red Bot Mk2;Works;Ann",
+                "Big Red Bot;Works;Ann", "Red Tin;Bot Pack;Cole", "<i>Red</i> Bot Z;Works;Ann", "Nobody;Works;Ann" }
+                .Concat(Enumerable.Range(1, 12).Select(i => $"Red Bot {i:00};Works;Ann")).ToArray());
             h.Play("open", "press button_Tab_Search");
-            string s = h.Type("RED BOT");
-            // ties keep the game's order; tags are no part of the name
-            Assert.Contains("page 1/1: Red Bot Mk2 | <i>Red</i> Bot Z | Big Red Bot | Bot Red | Tin Man | Red Tin\n", s);
+            // tags are no part of the name
+            Assert.Contains("page 1/3: Red Bot Mk2 | <i>Red</i> Bot Z | Red Bot 01 | Red Bot 02 | Red Bot 03 | Red Bot 04 | Red Bot 05 | Red Bot 06\n",
+                h.Type("RED BOT"));
+            Assert.Contains("page 2/3: Red Bot 07 | Red Bot 08 | Red Bot 09 | Red Bot 10 | Red Bot 11 | Red Bot 12 | Big Red Bot | Bot Red\n",
+                h.Act("press button_next"));
+            Assert.Contains("page 3/3: Tin Man | Red Tin\n", h.Act("press button_next"));
         }
 
         [Fact]
