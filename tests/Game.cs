@@ -18,12 +18,8 @@ namespace BodyMallSearch.Tests
             Console.SetOut(Log);
         }
 
-        internal static readonly string[] Avatars =
-        {
-            "Red Bot Mk2;Robot Works;Ann", "Big Red Bot;Robot Works;Ann", "Bot Red;Scrap Yard;Cole",
-            "<b>Strong</b> Man;Gym Pack;Dee", "Ford;Classics;Eve", "Ninja;Shadows;Fox", "Skeleton;Spooky;Red Moon",
-            "Peasant;Classics;Eve", "Tall Guy;Gym Pack;Dee", "Jay;Classics;Eve"
-        };
+        // The example's own avatars, ten of them.
+        internal static readonly string[] Avatars = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "avatars.txt"));
 
         internal static Host Start(int slotRows = 2, params string[] avatars)
         {
