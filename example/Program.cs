@@ -92,8 +92,8 @@ namespace BodyMallSearch.Example
             var s = $"tabs: {string.Join(" | ", tabs)}   (cells {grid.cellSize.x:0.#} wide, row {row.TryCast<RectTransform>().sizeDelta.x:0})\n";
             var items = Panel.itemButtons.Where(b => b.gameObject.activeSelf).Select(b => b.tmp.text);
             s += $"page {Panel.pageText.text}: {string.Join(" | ", items)}\n";
-            var keys = Find(Panel.canvas.transform, "BodyMallSearch Keys");
-            var mini = Find(Panel.canvas.transform, "BodyMallSearch Small Keys");
+            var keys = Root("BodyMallSearch Keys");
+            var mini = Root("BodyMallSearch Small Keys");
             bool big = keys != null && keys.gameObject.activeSelf, small = mini != null && mini.gameObject.activeSelf;
             if (big || small)
             {
@@ -112,15 +112,11 @@ namespace BodyMallSearch.Example
             return s + "showing: " + string.Join(", ", shown);
         }
 
-        private static Transform Find(Transform t, string name)
+        /// <summary>The object of that name right under the screen's canvas, or null.</summary>
+        public Transform Root(string name)
         {
-            if (t.name == name) return t;
-            for (int i = 0; i < t.childCount; i++)
-            {
-                var found = Find(t.GetChild(i), name);
-                if (found != null) return found;
-            }
-            return null;
+            var c = Panel.canvas.transform;
+            return Enumerable.Range(0, c.childCount).Select(c.GetChild).FirstOrDefault(t => t.name == name);
         }
     }
 

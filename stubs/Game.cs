@@ -207,8 +207,9 @@ namespace Il2CppSLZ.UI
             for (int i = 0; i < itemButtons.Length; i++)
             {
                 int k = page * perPage + i;
-                itemButtons[i].gameObject.SetActive(i < perPage && k < avatarCrates.Count);
-                itemButtons[i].tmp.text = i < perPage && k < avatarCrates.Count ? avatarCrates[k].Title : "";
+                bool on = i < perPage && k < avatarCrates.Count;
+                itemButtons[i].gameObject.SetActive(on);
+                itemButtons[i].tmp.text = on ? avatarCrates[k].Title : "";
             }
         }
 

@@ -11,12 +11,6 @@ namespace BodyMallSearch.Tests
 {
     public class JobTests
     {
-        private static bool Showing(Host h, string root)
-        {
-            var c = h.Panel.canvas.transform;
-            return Enumerable.Range(0, c.childCount).Select(c.GetChild).Single(t => t.name == root).gameObject.activeSelf;
-        }
-
         private static MethodInfo Hook(string name)
         {
             return typeof(Mod).Assembly.GetType("BodyMallSearch.Patches").GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
@@ -141,7 +135,7 @@ namespace BodyMallSearch.Tests
             h.Type("NIN");
             h.Act("close");
             Assert.Equal(10, h.Panel.avatarCrates.Count);
-            Assert.False(Showing(h, "BodyMallSearch Keys"));
+            Assert.False(h.Root("BodyMallSearch Keys").gameObject.activeSelf);
         }
 
         [Fact]
