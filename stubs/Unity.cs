@@ -132,17 +132,16 @@ namespace UnityEngine
             activeSelf = on;
         }
 
-        /// <summary>A RectTransform takes the place of the plain Transform, as in Unity.</summary>
+        /// <summary>
+        /// A RectTransform takes the place of the plain Transform, as in Unity; it is added right
+        /// after the object is made, before it has a parent or children.
+        /// </summary>
         public T AddComponent<T>() where T : Component, new()
         {
             var c = new T { gameObject = this };
             if (c is Transform t)
             {
-                if (transform != null)
-                {
-                    _components.Remove(transform);
-                    t.Take(transform);
-                }
+                _components.Remove(transform);
                 transform = t;
             }
             _components.Add(c);
@@ -259,18 +258,6 @@ namespace UnityEngine
             var q = parent != null ? parent.InverseTransformPoint(p) : p;
             return new Vector3((q.x - localPosition.x) / localScale.x, (q.y - localPosition.y) / localScale.y,
                 (q.z - localPosition.z) / localScale.z);
-        }
-
-        /// <summary>Takes the place of a transform that a RectTransform replaces.</summary>
-        internal void Take(Transform old)
-        {
-            localPosition = old.localPosition;
-            localScale = old.localScale;
-            _children = old._children;
-            foreach (var c in _children) c.parent = this;
-            var p = old.parent;
-            old.SetParent(null, false);
-            SetParent(p, false);
         }
 
         internal override Component CopyTo(GameObject go)
