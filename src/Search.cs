@@ -211,6 +211,20 @@ internal static partial class Search
             || panel.itemButtons == null) throw new System.Exception("missing tabs, canvas or stats page");
         var canvas = panel.canvas.transform;
 
+        // the keyboard: copies of the page arrow and the page number text
+        Transform arrow = FindDeep(canvas, "button_next") ?? FindDeep(canvas, "button_back");
+        TextMeshProUGUI pageText = null;
+        // The panel's pageText is tried first. An exception while reading it counts as not found,
+        // so the name search below runs.
+        try { if (panel.pageText != null) pageText = panel.pageText.GetComponent<TextMeshProUGUI>(); }
+        catch { }
+        if (pageText == null)
+        {
+            var tc = FindDeep(canvas, "txt_pageCount");
+            if (tc != null) pageText = tc.GetComponent<TextMeshProUGUI>();
+        }
+        if (arrow == null || pageText == null) throw new System.Exception("no page arrow or page number text to copy");
+
         // a copy of the last tab's prefab, sitting right beside it
         var last = tabs[tabs.Length - 1];
         var tabRow = last.transform.parent;
@@ -250,19 +264,6 @@ internal static partial class Search
                 tabRow.GetChild(i).localScale = new Vector3(k, k, 1f);
         }
 
-        // the keyboard: copies of the page arrow and the page number text
-        Transform arrow = FindDeep(canvas, "button_next") ?? FindDeep(canvas, "button_back");
-        TextMeshProUGUI pageText = null;
-        // The panel's pageText is tried first. An exception while reading it counts as not found,
-        // so the name search below runs.
-        try { if (panel.pageText != null) pageText = panel.pageText.GetComponent<TextMeshProUGUI>(); }
-        catch { }
-        if (pageText == null)
-        {
-            var tc = FindDeep(canvas, "txt_pageCount");
-            if (tc != null) pageText = tc.GetComponent<TextMeshProUGUI>();
-        }
-        if (arrow == null || pageText == null) throw new System.Exception("no page arrow or page number text to copy");
         var parts = new Parts { Arrow = arrow.gameObject, PageText = pageText };
         float fieldW = 88.100006f;
         // A root sized to the area the big keyboard is laid out in; Place moves it each time the

@@ -43,6 +43,11 @@ namespace BodyMallSearch.Tests
             string log = Game.Logged(() => s = bare.Act("open"));
             Assert.Contains("an avatar screen without the Body Mall layout was left as it is", log);
             Assert.StartsWith("tabs: *All* | A-M | N-Z   (", s);
+
+            // nothing is changed before every piece to copy is found
+            var noArrows = Game.Start();
+            noArrows.Root("button_back").name = noArrows.Root("button_next").name = "arrow";
+            Assert.StartsWith("tabs: *All* | A-M | N-Z   (cells 60 wide", noArrows.Act("open"));
         }
 
         [Fact]
