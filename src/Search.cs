@@ -110,11 +110,10 @@ internal static partial class Search
                 // Replacing the event object means only the listener added next fires, not
                 // anything the copied button carried.
                 btn.onClick = new Button.ButtonClickedEvent();
-                btn.onClick.AddListener(new System.Action(() => Search.Safe(press, "key " + label)));
+                btn.onClick.AddListener(new System.Action(() => Safe(press, "key " + label)));
                 btn.interactable = true;
             }
-            var txt = Label(face.transform, Vector2.zero, size - new Vector2(1, 1), font);
-            txt.text = label;
+            Label(face.transform, Vector2.zero, size - new Vector2(1, 1), font).text = label;
         }
 
         ///<summary>The text box: the game's own button face, so it has the
@@ -282,7 +281,7 @@ internal static partial class Search
         // Done only hides the keyboard; the filtered list stays until the player picks another
         // tab.
         parts.Key(keys.transform, "Done", new Vector2(0f, yy), new Vector2(fieldW, 13f),
-            5.5f, new System.Action(() => ShowKeys(x, false)));
+            5.5f, () => ShowKeys(x, false));
         yy -= 13f;
         x.Count = parts.Label(keys.transform, new Vector2(0f, yy), new Vector2(fieldW, 9f), 5f);
         // Hidden until ShowKeys chooses which keyboard to show.
@@ -319,7 +318,7 @@ internal static partial class Search
                 char c = chars[i];
                 // c is declared inside the loop, so each key's lambda captures its own character.
                 parts.Key(root, c.ToString(), KeyPosition(from + i, 1, yy), KeySize(1), font,
-                    new System.Action(() => Type(x, c)));
+                    () => Type(x, c));
             }
         }
         // Centre of a key that starts `from` key widths in and spans `keys` widths. With pitch 8.1
@@ -332,7 +331,7 @@ internal static partial class Search
         float y = top;
         AddKeyRow("1234567890", 0, y);
         // Del takes the eleventh slot of the top row, after the ten digits.
-        parts.Key(root, "Del", KeyPosition(10, 1, y), KeySize(1), font * 0.7f, new System.Action(() => Back(x)));
+        parts.Key(root, "Del", KeyPosition(10, 1, y), KeySize(1), font * 0.7f, () => Back(x));
         y -= step;
         AddKeyRow("QWERTYUIOP", .5f, y);
         y -= step;
@@ -340,9 +339,9 @@ internal static partial class Search
         y -= step;
         // Clear is 1.25 keys wide at the row's start. That is why ZXCVBNM starts 1.25 in, and why
         // Space starts at 8.25 (1.25 plus 7 letters) and spans the last 2.75 keys to the edge.
-        parts.Key(root, "Clear", KeyPosition(0, 1.25f, y), KeySize(1.25f), font * 0.7f, new System.Action(() => SetQuery(x, "")));
+        parts.Key(root, "Clear", KeyPosition(0, 1.25f, y), KeySize(1.25f), font * 0.7f, () => SetQuery(x, ""));
         AddKeyRow("ZXCVBNM", 1.25f, y);
-        parts.Key(root, "Space", KeyPosition(8.25f, 2.75f, y), KeySize(2.75f), font * 0.7f, new System.Action(() => Type(x, ' ')));
+        parts.Key(root, "Space", KeyPosition(8.25f, 2.75f, y), KeySize(2.75f), font * 0.7f, () => Type(x, ' '));
         return y;
     }
 
