@@ -264,7 +264,7 @@ internal static partial class Search
         }
 
         var parts = new Parts { Arrow = arrow.gameObject, PageText = pageText };
-        float fieldW = 88.100006f;
+        float fieldW = 88.1f;
         // A root sized to the area the big keyboard is laid out in; Place moves it each time the
         // keyboard is shown.
         GameObject keys = NewRoot(canvas, "BodyMallSearch Keys", new Vector2(89f, 164f));
