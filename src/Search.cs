@@ -27,7 +27,7 @@ internal static partial class Search
     /// Per-panel search state keyed by the panel's Pointer. Entries whose Panel no longer resolves
     /// are pruned in Ensure before a new one is added.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<nint, PanelState> _ext = new();
+    private static readonly System.Collections.Generic.Dictionary<nint, PanelState> _states = new();
     /// <summary>
     /// Lower-cased, tag-stripped name, pallet title and pallet author for each crate Pointer. Info
     /// fills it lazily, and Resume empties it so a list taken again is read afresh.
@@ -168,7 +168,7 @@ internal static partial class Search
     private static PanelState Get(AvatarsPanelView p)
     {
         if (p == null) return null;
-        return _ext.TryGetValue(p.Pointer, out var x) ? x : null;
+        return _states.TryGetValue(p.Pointer, out var x) ? x : null;
     }
 
     ///<summary>Put the Search tab and its letters onto a newly opened Body
@@ -177,20 +177,20 @@ internal static partial class Search
     {
         // Each panel is handled at most once, even when building failed, because its entry is
         // stored before Build runs.
-        if (panel == null || _ext.ContainsKey(panel.Pointer)) return;
+        if (panel == null || _states.ContainsKey(panel.Pointer)) return;
         var dead = new System.Collections.Generic.List<nint>();
         // An entry whose Panel compares null, or throws when read, is dropped; the keys are
         // collected first because the dictionary cannot change while it is being enumerated.
-        foreach (var kv in _ext)
+        foreach (var kv in _states)
         {
             try { if (kv.Value.Panel == null) dead.Add(kv.Key); }
             catch { dead.Add(kv.Key); }
         }
-        foreach (var p in dead) _ext.Remove(p);
+        foreach (var p in dead) _states.Remove(p);
         var x = new PanelState { Panel = panel };
         // Stored before Build so a failed build still leaves an entry, marked Broken, and Ensure
         // never tries that panel again.
-        _ext[panel.Pointer] = x;
+        _states[panel.Pointer] = x;
         try { Build(x); }
         catch (System.Exception e)
         {
